@@ -1,5 +1,5 @@
 using Weltetor.Wildcat.Domain.Abstractions.Exceptions;
-using Weltetor.Wildcat.Domain.Abstractions.Models;
+using Weltetor.Wildcat.BackgroundWorker.Models;
 using System;
 using System.Linq;
 using Serilog;

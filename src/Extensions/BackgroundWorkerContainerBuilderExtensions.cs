@@ -3,7 +3,6 @@ using Weltetor.Wildcat.BackgroundWorker.Metrics;
 using Weltetor.Wildcat.BackgroundWorker.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
-using Weltetor.Wildcat.Domain.Abstractions.JobManagement;
 using Autofac;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Extensions

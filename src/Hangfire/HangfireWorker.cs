@@ -197,12 +197,12 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
 
         public string ContinueJobWith(string parentId, Expression<Action> methodCall, JobContinuationOptions options)
         {
-            return BackgroundJob.ContinueJobWith(parentId, methodCall, options);
+            return BackgroundJob.ContinueJobWith(parentId, methodCall, (global::Hangfire.JobContinuationOptions)options);
         }
 
         public string ContinueJobWith(string parentId, Expression<Func<Task>> methodCall, JobContinuationOptions options)
         {
-            return BackgroundJob.ContinueJobWith(parentId, methodCall, options);
+            return BackgroundJob.ContinueJobWith(parentId, methodCall, (global::Hangfire.JobContinuationOptions)options);
         }
 
         public void SetJobParameter(string jobId, string paramName, string value)

@@ -2,6 +2,7 @@ using Weltetor.Wildcat.Domain.Abstractions.Metrics;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
 using Hangfire;
 using Prometheus;
+using IGauge = Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges.IGauge;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Metrics
 {

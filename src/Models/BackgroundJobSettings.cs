@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using Weltetor.Wildcat.Domain.Abstractions.Extensions;
 using Serilog.Events;
+using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Models;
 
 public class BackgroundJobSettings
 {
     public TimeSpan? DeleteOlderThan { get; set; }
+
+    public TimeSpan? DeleteSuccessfulOlderThan { get; set; }
 
     public List<Override> Overrides { get; set; }
 
@@ -24,7 +27,14 @@ public class BackgroundJobSettings
 
         public TimeSpan? DeleteOlderThan { get; set; }
 
+        public TimeSpan? DeleteSuccessfulOlderThan { get; set; }
+
         public Dictionary<string, LogEventLevel> LogLevels { get; set; }
+
+        /// <summary>
+        /// Keyed by the short name of the exception type.
+        /// </summary>
+        public Dictionary<string, ExceptionOverride> Exceptions { get; set; } = new();
 
         /// <summary>
         /// An override needs a non-blank type name and its own retention; LogLevels is optional.
@@ -38,5 +48,14 @@ public class BackgroundJobSettings
 
             return DeleteOlderThan.HasValue;
         }
+    }
+
+    public class ExceptionOverride
+    {
+        public LogEventLevel? LogLevel { get; set; }
+
+        public TimeSpan? DeleteOlderThan { get; set; }
+
+        public BackgroundJobState? TransitionState { get; set; }
     }
 }

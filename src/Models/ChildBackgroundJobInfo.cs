@@ -39,8 +39,7 @@ public partial class ChildBackgroundJobInfo
     ) : base(queueName, jobId, retryAttempts, correlationId, jobParameters)
     {
         // Restores SemaphoreId on deserialization; the throttling delay and action are not
-        // constructor parameters, so Json.NET must set them separately or they keep their
-        // defaults.
+        // constructor parameters, so Json.NET sets them through their JsonProperty setters.
         SemaphoreId = semaphoreId;
     }
 
@@ -63,6 +62,14 @@ public partial class ChildBackgroundJobInfo
         return this;
     }
 
+    public string SemaphoreId { get; private set; }
+
+    [JsonProperty]
+    public TimeSpan ThrottlingLimitExceededRetryDelay { get; private set; }
+
+    [JsonProperty]
+    public ThrottlingLimitExceededAction ThrottlingLimitExceededAction { get; private set; }
+
     public string GetSemaphoreId() => SemaphoreId;
 
     /// <summary>
@@ -72,4 +79,7 @@ public partial class ChildBackgroundJobInfo
 
     public TimeSpan GetThrottlingLimitExceededRetryDelay() =>
         ThrottlingLimitExceededRetryDelay;
+
+    public ThrottlingLimitExceededAction GetThrottlingLimitExceededAction() =>
+        ThrottlingLimitExceededAction;
 }

@@ -1,5 +1,6 @@
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
 using Newtonsoft.Json;
+using System.Linq.Expressions;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Models;
 
@@ -51,6 +52,12 @@ public partial class SimpleBackgroundJobInfo : IBackgroundJobInfo
         RetryAttempts = retryAttempts;
     }
 
+    public string QueueName { get; private set; }
+    public Guid? JobId { get; private set; }
+    public int RetryAttempts { get; private set; }
+    public Guid? CorrelationId { get; private set; }
+    public List<KeyValuePair<string, string>> JobParameters { get; set; }
+
     public Guid? GetJobId() => JobId;
 
     public int GetRetryAttempts() => RetryAttempts;
@@ -72,4 +79,18 @@ public partial class SimpleBackgroundJobInfo : IBackgroundJobInfo
         CorrelationId = correlationId;
         return this;
     }
+
+    /// <summary>
+    /// Null: retries follow the shared retry schedule.
+    /// </summary>
+    public Expression<Func<long, int>>? GetDelayInSecondsByAttempt() => null;
+
+    public RetryAttemptsExceededAction GetRetryAttemptExceededAction() => RetryAttemptsExceededAction.Fail;
+
+    /// <summary>
+    /// The name of the job info's own type, so that settings can name a derived job info.
+    /// </summary>
+    public string GetTypeName() => GetType().Name;
+
+    public TimeSpan GetStartDelay() => TimeSpan.Zero;
 }

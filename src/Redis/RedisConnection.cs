@@ -12,11 +12,11 @@ public sealed class RedisConnection : RedisControlEntity, IRedisConnection, IDis
     /// <summary>
     /// Kept only so that ToString can describe the connection.
     /// </summary>
-    private readonly ConfigurationOptions _configurationOptions;
+    private readonly StackExchange.Redis.ConfigurationOptions _configurationOptions;
     private readonly ConnectionMultiplexer _connectionMultiplexer;
     private bool _disposedValue;
 
-    public RedisConnection(ConfigurationOptions configurationOptions, string rootKey)
+    public RedisConnection(StackExchange.Redis.ConfigurationOptions configurationOptions, string rootKey)
     {
         _configurationOptions = configurationOptions;
         // Connect blocks until it returns; with AbortOnConnectFail false it does not throw when

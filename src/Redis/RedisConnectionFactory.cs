@@ -30,7 +30,7 @@ public sealed class RedisConnectionFactory : IRedisConnectionFactory, IDisposabl
             return _redisConnection;
         }
 
-        var configurationOptions = new ConfigurationOptions
+        var configurationOptions = new StackExchange.Redis.ConfigurationOptions
         {
             EndPoints = { redisConnectionOptions.Address },
             Password = redisConnectionOptions.Password,

@@ -36,6 +36,7 @@ public static class HangfireEnumExtensions
     {
         return action switch
         {
+            ThrottlingLimitExceededAction.RequeueToTheBackOfQueue => ThrottlingAction.RetryJob,
             ThrottlingLimitExceededAction.Delete => ThrottlingAction.Delete,
             ThrottlingLimitExceededAction.Fail => ThrottlingAction.Fail,
             _ => throw new ArgumentOutOfRangeException(nameof(action), action, null)

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire.Extensions;
 using Weltetor.Wildcat.Domain.Abstractions.Exceptions;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
-using Weltetor.Wildcat.Domain.Abstractions.Models;
+using Weltetor.Wildcat.BackgroundWorker.Models;
 using Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts;
 using Weltetor.Wildcat.Domain.Abstractions.Services;
 using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;

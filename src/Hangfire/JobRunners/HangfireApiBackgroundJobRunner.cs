@@ -7,7 +7,7 @@ using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Counters;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
-using Weltetor.Wildcat.Domain.Abstractions.Models;
+using Weltetor.Wildcat.BackgroundWorker.Models;
 using Weltetor.Wildcat.Domain.Abstractions.Models.ClientContexts;
 using Weltetor.Wildcat.Domain.Abstractions.Services;
 using Weltetor.Wildcat.Domain.Abstractions.Services.ClientContexts;

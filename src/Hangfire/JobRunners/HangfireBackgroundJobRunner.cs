@@ -2,7 +2,7 @@ using System.Diagnostics;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Counters;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
-using Weltetor.Wildcat.Domain.Abstractions.Models;
+using Weltetor.Wildcat.BackgroundWorker.Models;
 using Weltetor.Wildcat.Domain.Abstractions.Services;
 using Hangfire;
 using Hangfire.Annotations;

@@ -2,7 +2,7 @@ using Weltetor.Wildcat.Domain.Abstractions;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Counters;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
-using Weltetor.Wildcat.Domain.Abstractions.Models;
+using Weltetor.Wildcat.BackgroundWorker.Models;
 using Hangfire;
 using Hangfire.Annotations;
 using Hangfire.Client;

@@ -220,7 +220,7 @@ namespace Hangfire
 
     internal static class BatchStore
     {
-        public const string BatchIdParameter = "BatchId";
+        public const string BatchIdParameter = "BatchMember";
         public const string NextStateParameter = "BatchNextState";
         public const string OptionsParameter = "BatchContinuationOptions";
         private const string Succeeded = "Succeeded";

@@ -1,0 +1,175 @@
+using System.Collections.Concurrent;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using CorrelationId.DependencyInjection;
+using Hangfire;
+using Hangfire.Common;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+using Weltetor.Wildcat.BackgroundWorker.Extensions;
+using Weltetor.Wildcat.BackgroundWorker.Hangfire.Filters;
+using Weltetor.Wildcat.Domain.Abstractions;
+using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
+using Weltetor.Wildcat.Domain.Abstractions.Metrics;
+using Weltetor.Wildcat.Domain.Abstractions.Services;
+using Weltetor.Wildcat.Domain.Abstractions.Services.ClientContexts;
+using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;
+
+namespace Weltetor.Wildcat.BackgroundWorker.Tests;
+
+public class Reply
+{
+    public string Message { get; set; }
+    public string ErrorCode { get; set; }
+}
+
+public class BadRequestReply : Reply;
+public class RequestErrorReply : Reply;
+public class LockedReply : Reply;
+public class NotFoundReply : Reply;
+public class GenericNotFoundReply : Reply;
+
+/// <summary>
+/// Log events written through the registered Serilog logger.
+/// </summary>
+public class LogSink : ILogEventSink
+{
+    public ConcurrentQueue<LogEvent> Events { get; } = new();
+
+    public void Emit(LogEvent logEvent) => Events.Enqueue(logEvent);
+}
+
+/// <summary>
+/// A worker host joined as the example joins the library: Autofac with RegisterHangfireWorker, the
+/// services the library resolves, AddHangfireJobWorker (or, with throttling, the background-only
+/// worker), AddBackgroundWorkerJobs when cron settings are given, and one server, each under a root
+/// key of its own on the tests' Redis.
+/// </summary>
+public sealed class WorkerHost : IAsyncDisposable
+{
+    private static readonly IMetricsManager Metrics = CreateMetrics();
+
+    private WorkerHost(IHost host, LogSink log)
+    {
+        Host = host;
+        Log = log;
+    }
+
+    public IHost Host { get; }
+
+    public LogSink Log { get; }
+
+    public IServiceProvider Services => Host.Services;
+
+    public IBackgroundWorker Worker => Services.GetRequiredService<IBackgroundWorker>();
+
+    private static IMetricsManager CreateMetrics()
+    {
+        var metrics = new MetricsManager();
+        metrics.InitialzieHangfireMetrics();
+        return metrics;
+    }
+
+    public static IHostBuilder CreateBuilder(RedisServer redis, Action<IServiceCollection>? configure = null,
+        bool throttling = false, Dictionary<string, string?>? settings = null, LogSink? log = null)
+    {
+        log ??= new LogSink();
+        var logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(log).CreateLogger();
+        return Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
+            .UseEnvironment("Test")
+            .UseServiceProviderFactory(new AutofacServiceProviderFactory())
+            .ConfigureContainer<ContainerBuilder>(builder => builder.RegisterHangfireWorker())
+            .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["ServiceGroupName"] = "test-" + Guid.NewGuid().ToString("N"),
+                ["BackgroundWorkerRedisConnectionOptions:Address"] = redis.Address
+            }).AddInMemoryCollection(settings ?? new()))
+            .ConfigureServices((context, services) =>
+            {
+                services.Configure<BackgroundWorkerRedisConnectionOptions>(context.Configuration.GetSection("BackgroundWorkerRedisConnectionOptions"));
+                services.Configure<Models.BackgroundJobSettings>(context.Configuration.GetSection("BackgroundJobSettings"));
+                services.Configure<ConfigurationOptions.DeleteFailedBackgroundJobOptions>(context.Configuration.GetSection("DeleteFailedBackgroundJobOptions"));
+                services.AddSingleton<ILogger>(logger);
+                services.AddSingleton(log);
+                services.AddDefaultCorrelationId();
+                services.AddMediatR(c => c.RegisterServicesFromAssemblyContaining<WorkerHost>());
+                services.AddSingleton(Metrics);
+                services.AddSingleton<IEnvironmentService, EnvironmentService>();
+                services.AddScoped<IXCorrelationIdProvider, XCorrelationIdProvider>();
+                services.AddScoped<IUnitOfWork, UnitOfWork>();
+                services.AddScoped<IClientContextFactory, ClientContextFactory>();
+                services.AddHttpContextAccessor();
+                services.AddScoped<IHttpContextService, HttpContextService>();
+                configure?.Invoke(services);
+
+                if (throttling)
+                    services.AddHangfireBackgroundJobWorker(minimumThrottleDelayInSeconds: 1);
+                else
+                    services.AddHangfireJobWorker<Reply, BadRequestReply, RequestErrorReply, LockedReply, NotFoundReply, GenericNotFoundReply>();
+
+                if (context.Configuration["DeleteFailedBackgroundJobOptions:CronExpression"] is not null)
+                    services.AddBackgroundWorkerJobs();
+
+                services.AddHangfireWorkerServer(options =>
+                {
+                    options.ServerName = "test-server";
+                    options.Queues = ["default", "recurring-jobs", "other"];
+                    options.WorkerCount = 4;
+                }, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1));
+            });
+    }
+
+    public static async Task<WorkerHost> StartAsync(RedisServer redis, Action<IServiceCollection>? configure = null,
+        bool throttling = false, Dictionary<string, string?>? settings = null)
+    {
+        var log = new LogSink();
+        var host = CreateBuilder(redis, configure, throttling, settings, log).Build();
+        await host.StartAsync();
+        return new WorkerHost(host, log);
+    }
+
+    /// <summary>
+    /// Waits until the job is in the state, or fails after the timeout.
+    /// </summary>
+    public string WaitForState(string jobId, params string[] states)
+    {
+        using var connection = JobStorage.Current.GetConnection();
+        for (var i = 0; i < 300; i++)
+        {
+            var state = connection.GetStateData(jobId)?.Name;
+            if (states.Contains(state)) return state!;
+            Thread.Sleep(50);
+        }
+
+        throw new TimeoutException($"Job {jobId} is in {connection.GetStateData(jobId)?.Name}, not in {string.Join(", ", states)}");
+    }
+
+    public string? GetJobParameter(string jobId, string name)
+    {
+        using var connection = JobStorage.Current.GetConnection();
+        return connection.GetJobParameter(jobId, name);
+    }
+
+    /// <summary>
+    /// Stops the host and takes the filters that its configuration added out of Hangfire's global
+    /// filters, so the next host starts clean.
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        await Host.StopAsync();
+        Host.Dispose();
+        foreach (var filter in GlobalJobFilters.Filters.Where(f => f.Instance is HangfireJobInterceptorFilter).ToList())
+        {
+            GlobalJobFilters.Filters.Remove(filter.Instance);
+        }
+
+        foreach (var provider in JobFilterProviders.Providers.Where(p => p is HangfireJobFilterProvider or HangfireThrottledJobFilterProvider).ToList())
+        {
+            JobFilterProviders.Providers.Remove(provider);
+        }
+    }
+}

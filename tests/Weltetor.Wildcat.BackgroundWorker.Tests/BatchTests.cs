@@ -35,6 +35,8 @@ public class BatchJobs
         Done.Enqueue(item);
     }
 
+    public static Task Schedule(int item, BatchInfo info) => Task.Delay(TimeSpan.FromDays(1));
+
     public Task After(string name)
     {
         Done.Enqueue(name);
@@ -85,7 +87,7 @@ public class BatchTests
         var nestedId = worker.CreateEmptyBatch(batchId, "nested");
         Assert.True(worker.AttachToBatch(nestedId, () => new BatchJobs().After("attached")));
         Assert.False(worker.AttachToBatch("missing", () => new BatchJobs().After("never")));
-        var (scheduledBatchId, scheduledIds) = worker.EnqueueBatch([1], (Func<int, BatchInfo, Task>)Schedule, null, new BatchInfo());
+        var (scheduledBatchId, scheduledIds) = worker.EnqueueBatch([1], (Func<int, BatchInfo, Task>)BatchJobs.Schedule, null, new BatchInfo());
         var continuationId = worker.ContinueBatchWith(scheduledBatchId, () => new BatchJobs().After("never"));
 
         using (var connection = JobStorage.Current.GetConnection())
@@ -100,8 +102,6 @@ public class BatchTests
         Assert.False(await worker.CancelBatchJob("missing"));
         Assert.Equal("Deleted", host.WaitForState(scheduledIds.Single(), "Deleted"));
         Assert.Equal("Deleted", host.WaitForState(continuationId, "Deleted"));
-        Assert.Throws<ArgumentException>(() => worker.EnqueueBatch(["x"], (Func<int, BatchInfo, Task>)Schedule, null, new BatchInfo()));
+        Assert.Throws<ArgumentException>(() => worker.EnqueueBatch(["x"], (Func<int, BatchInfo, Task>)BatchJobs.Schedule, null, new BatchInfo()));
     }
-
-    public static Task Schedule(int item, BatchInfo info) => Task.Delay(TimeSpan.FromDays(1));
 }

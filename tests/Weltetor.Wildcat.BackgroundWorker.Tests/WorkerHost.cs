@@ -1,9 +1,10 @@
 using System.Collections.Concurrent;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
-using CorrelationId.DependencyInjection;
 using Hangfire;
 using Hangfire.Common;
+using Microsoft.AspNetCore.Builder;
+using Weltetor.Wildcat.BackgroundWorker.Example;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -12,12 +13,7 @@ using Serilog.Core;
 using Serilog.Events;
 using Weltetor.Wildcat.BackgroundWorker.Extensions;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire.Filters;
-using Weltetor.Wildcat.Domain.Abstractions;
 using Weltetor.Wildcat.Domain.Abstractions.Infrastructure.BackgroundWorkers;
-using Weltetor.Wildcat.Domain.Abstractions.Metrics;
-using Weltetor.Wildcat.Domain.Abstractions.Services;
-using Weltetor.Wildcat.Domain.Abstractions.Services.ClientContexts;
-using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Tests;
 
@@ -45,14 +41,12 @@ public class LogSink : ILogEventSink
 
 /// <summary>
 /// A worker host joined as the example joins the library: Autofac with RegisterHangfireWorker, the
-/// services the library resolves, AddHangfireJobWorker (or, with throttling, the background-only
-/// worker), AddBackgroundWorkerJobs when cron settings are given, and one server, each under a root
-/// key of its own on the tests' Redis.
+/// example's host services, AddHangfireJobWorker (or, with throttling, the background-only worker),
+/// AddBackgroundWorkerJobs when cron settings are given, and one server; or the example itself.
+/// Each runs under a root key of its own on the tests' Redis.
 /// </summary>
 public sealed class WorkerHost : IAsyncDisposable
 {
-    private static readonly IMetricsManager Metrics = CreateMetrics();
-
     private WorkerHost(IHost host, LogSink log)
     {
         Host = host;
@@ -66,13 +60,6 @@ public sealed class WorkerHost : IAsyncDisposable
     public IServiceProvider Services => Host.Services;
 
     public IBackgroundWorker Worker => Services.GetRequiredService<IBackgroundWorker>();
-
-    private static IMetricsManager CreateMetrics()
-    {
-        var metrics = new MetricsManager();
-        metrics.InitialzieHangfireMetrics();
-        return metrics;
-    }
 
     public static IHostBuilder CreateBuilder(RedisServer redis, Action<IServiceCollection>? configure = null,
         bool throttling = false, Dictionary<string, string?>? settings = null, LogSink? log = null)
@@ -90,20 +77,9 @@ public sealed class WorkerHost : IAsyncDisposable
             }).AddInMemoryCollection(settings ?? new()))
             .ConfigureServices((context, services) =>
             {
-                services.Configure<BackgroundWorkerRedisConnectionOptions>(context.Configuration.GetSection("BackgroundWorkerRedisConnectionOptions"));
-                services.Configure<Models.BackgroundJobSettings>(context.Configuration.GetSection("BackgroundJobSettings"));
-                services.Configure<ConfigurationOptions.DeleteFailedBackgroundJobOptions>(context.Configuration.GetSection("DeleteFailedBackgroundJobOptions"));
+                services.AddHostServices(context.Configuration);
                 services.AddSingleton<ILogger>(logger);
                 services.AddSingleton(log);
-                services.AddDefaultCorrelationId();
-                services.AddMediatR(c => c.RegisterServicesFromAssemblyContaining<WorkerHost>());
-                services.AddSingleton(Metrics);
-                services.AddSingleton<IEnvironmentService, EnvironmentService>();
-                services.AddScoped<IXCorrelationIdProvider, XCorrelationIdProvider>();
-                services.AddScoped<IUnitOfWork, UnitOfWork>();
-                services.AddScoped<IClientContextFactory, ClientContextFactory>();
-                services.AddHttpContextAccessor();
-                services.AddScoped<IHttpContextService, HttpContextService>();
                 configure?.Invoke(services);
 
                 if (throttling)
@@ -131,6 +107,24 @@ public sealed class WorkerHost : IAsyncDisposable
         await host.StartAsync();
         return new WorkerHost(host, log);
     }
+
+    /// <summary>
+    /// The example host, started with these settings over its own.
+    /// </summary>
+    public static async Task<WorkerHost> StartExampleAsync(RedisServer redis, Dictionary<string, string> settings)
+    {
+        var app = BuildExample(redis, settings);
+        await app.StartAsync();
+        return new WorkerHost(app, new LogSink());
+    }
+
+    public static WebApplication BuildExample(RedisServer redis, Dictionary<string, string> settings) =>
+        ExampleHost.Build(new Dictionary<string, string>
+            {
+                ["urls"] = "http://127.0.0.1:0",
+                ["ServiceGroupName"] = "example-" + Guid.NewGuid().ToString("N"),
+                ["BackgroundWorkerRedisConnectionOptions:Address"] = redis.Address
+            }.Concat(settings).Select(s => $"--{s.Key}={s.Value}").ToArray());
 
     /// <summary>
     /// Waits until the job is in the state, or fails after the timeout.

@@ -42,7 +42,7 @@ public class LogSink : ILogEventSink
 /// <summary>
 /// A worker host joined as the example joins the library: Autofac with RegisterHangfireWorker, the
 /// example's host services, AddHangfireJobWorker (or, with throttling, the background-only worker),
-/// AddBackgroundWorkerJobs when cron settings are given, and one server; or the example itself.
+/// AddBackgroundWorkerJobs and one server; or the example itself.
 /// Each runs under a root key of its own on the tests' Redis.
 /// </summary>
 public sealed class WorkerHost : IAsyncDisposable
@@ -87,8 +87,7 @@ public sealed class WorkerHost : IAsyncDisposable
                 else
                     services.AddHangfireJobWorker<Reply, BadRequestReply, RequestErrorReply, LockedReply, NotFoundReply, GenericNotFoundReply>();
 
-                if (context.Configuration["DeleteFailedBackgroundJobOptions:CronExpression"] is not null)
-                    services.AddBackgroundWorkerJobs();
+                services.AddBackgroundWorkerJobs();
 
                 services.AddHangfireWorkerServer(options =>
                 {

@@ -38,8 +38,9 @@ namespace Weltetor.Wildcat.BackgroundWorker
         /// </summary>
         protected void HandleError(string jobName, Exception ex)
         {
-            // These checks test the exception as passed in, so one wrapped in
-            // JobPerformanceException falls through to the general path.
+            // A job's exception arrives wrapped in JobPerformanceException; these checks test the
+            // job's own exception.
+            ex = GetRelevantException(ex);
             if (ex is TaskCanceledException or OperationCanceledException)
             {
                 _logger.Warning(ex, "{HangfireJob} was cancelled", jobName);

@@ -4,8 +4,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Prometheus;
 using Weltetor.Wildcat.Domain.Abstractions.Events.DirectEvents;
-using Weltetor.Wildcat.Domain.Abstractions.Metrics.Counters;
-using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
 using Weltetor.Wildcat.Domain.Abstractions.Models.ClientContexts;
 using Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts;
 using Weltetor.Wildcat.Domain.Abstractions.Services.ClientContexts;

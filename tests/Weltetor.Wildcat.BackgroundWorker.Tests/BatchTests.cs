@@ -75,6 +75,8 @@ public class BatchTests
         Assert.Equal(["after", "d"], BatchJobs.Done.Skip(3).Order());
         Assert.Equal(["\"a\"", "\"b\"", "\"c\""], jobIds.Select(id => host.GetJobParameter(id, "ItemId")));
         Assert.All(jobIds, id => Assert.Equal($"\"{batchId}\"", host.GetJobParameter(id, "BatchId")));
+        var group = host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["ServiceGroupName"];
+        Assert.InRange(_redis.Multiplexer.GetDatabase().KeyTimeToLive($"Test:{group}:hangfire:batch:{batchId}")!.Value, TimeSpan.FromHours(23), TimeSpan.FromDays(1));
     }
 
     [Fact]

@@ -9,7 +9,9 @@ using Hangfire.States;
 using Hangfire.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire;
+using Weltetor.Wildcat.BackgroundWorker.Extensions;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire.Filters;
+using Weltetor.Wildcat.BackgroundWorker.Hangfire.JobRunners;
 using Weltetor.Wildcat.BackgroundWorker.Metrics;
 using Weltetor.Wildcat.BackgroundWorker.Models;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
@@ -68,6 +70,8 @@ public class ExampleHostTests
         Assert.Equal("\"SimpleBackgroundJobInfo\"", host.GetJobParameter(jobId, "TypeName"));
         Assert.Contains(GlobalJobFilters.Filters, f => f.Instance is HangfireJobInterceptorFilter);
         Assert.Contains(GlobalJobFilters.Filters, f => f.Instance.GetType().Name == "BatchStateFilter");
+        var apiOnly = new ServiceCollection().AddHangfireApiJobRunner<Reply, BadRequestReply, RequestErrorReply, LockedReply, NotFoundReply, GenericNotFoundReply>();
+        Assert.All(apiOnly, d => Assert.Equal(typeof(HangfireApiBackgroundJobRunner<Reply, BadRequestReply, RequestErrorReply, LockedReply, NotFoundReply, GenericNotFoundReply>), d.ImplementationType));
     }
 
     [Fact]

@@ -61,10 +61,9 @@ public sealed class WorkerHost : IAsyncDisposable
 
     public IBackgroundWorker Worker => Services.GetRequiredService<IBackgroundWorker>();
 
-    public static IHostBuilder CreateBuilder(RedisServer redis, Action<IServiceCollection>? configure = null,
-        bool throttling = false, Dictionary<string, string?>? settings = null, LogSink? log = null)
+    private static IHostBuilder CreateBuilder(RedisServer redis, Action<IServiceCollection>? configure,
+        bool throttling, Dictionary<string, string?>? settings, LogSink log)
     {
-        log ??= new LogSink();
         var logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(log).CreateLogger();
         return Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .UseEnvironment("Test")

@@ -1,6 +1,7 @@
 // Stand-in for the commercial Hangfire.Pro.Redis package, which no registry serves: the members
 // that the library calls, handing on to the served Hangfire.Redis.StackExchange storage with the
 // same key prefix, so that jobs really live in Redis.
+// A 1 s FetchTimeout: a job whose fetch-channel message a worker missed waits no 3 minute default.
 using Hangfire.Annotations;
 
 namespace Hangfire.Pro.Redis;
@@ -16,7 +17,11 @@ public class RedisStorageOptions
 public class RedisStorage : Hangfire.Redis.StackExchange.RedisStorage
 {
     public RedisStorage(string connectionString, RedisStorageOptions options)
-        : base(connectionString, new Hangfire.Redis.StackExchange.RedisStorageOptions { Prefix = options.Prefix })
+        : base(connectionString, new Hangfire.Redis.StackExchange.RedisStorageOptions
+        {
+            Prefix = options.Prefix,
+            FetchTimeout = TimeSpan.FromSeconds(1)
+        })
     {
     }
 }

@@ -30,9 +30,10 @@ public class Client : IClientContext
     public string Name { get; set; }
 }
 
-public class RunnerJobs
+public class RunnerJobs : IDisposable
 {
     public static readonly ConcurrentQueue<(Guid Instance, string? CorrelationId, IClientContext? Client)> Seen = new();
+    public static int Disposals;
     private readonly Guid _instance = Guid.NewGuid();
     private readonly ICorrelationContextAccessor _correlation;
     private readonly IClientContextFactory _clientContexts;
@@ -63,6 +64,22 @@ public class RunnerJobs
         "print" => new PrintException("print"),
         _ => new InvalidOperationException("other")
     });
+
+    public void Dispose() => Interlocked.Increment(ref Disposals);
+}
+
+/// <summary>
+/// A job that the container holds as a singleton.
+/// </summary>
+public sealed class SharedJobs : IDisposable
+{
+    public bool Disposed { get; private set; }
+
+    public void Run()
+    {
+    }
+
+    public void Dispose() => Disposed = true;
 }
 
 public class StatusEvents : INotificationHandler<BackgroundWorkerStatusDirectEvent>
@@ -159,9 +176,10 @@ public class RunnerTests
     [Fact]
     public async Task Jobs_are_activated_per_scope_with_their_correlation_and_client_context()
     {
-        await using var host = await WorkerHost.StartAsync(_redis, s => s.AddScoped<RunnerJobs>());
+        await using var host = await WorkerHost.StartAsync(_redis, s => s.AddScoped<RunnerJobs>().AddSingleton<SharedJobs>());
         var correlationId = Guid.NewGuid();
         RunnerJobs.Seen.Clear();
+        RunnerJobs.Disposals = 0;
 
         var first = host.Worker.Enqueue<RunnerJobs>(j => j.Look(new SimpleBackgroundJobInfo("default", 0, correlationId, null), new Client { Name = "first" }));
         var second = host.Worker.Enqueue<RunnerJobs>(j => j.Look(new SimpleBackgroundJobInfo("default", 0, correlationId, null), new Client { Name = "second" }));
@@ -171,6 +189,10 @@ public class RunnerTests
         Assert.Equal(2, RunnerJobs.Seen.Select(s => s.Instance).Distinct().Count());
         Assert.All(RunnerJobs.Seen, s => Assert.Equal(correlationId.ToString(), s.CorrelationId));
         Assert.Equal(["first", "second"], RunnerJobs.Seen.Select(s => ((Client)s.Client!).Name).Order());
+        // Each scope disposes its own job once, and a singleton job is left to the container.
+        Assert.Equal(2, RunnerJobs.Disposals);
+        host.WaitForState(host.Worker.Enqueue<SharedJobs>(j => j.Run()), "Succeeded");
+        Assert.False(host.Services.GetRequiredService<SharedJobs>().Disposed);
     }
 
     [Fact]

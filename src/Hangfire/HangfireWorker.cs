@@ -72,12 +72,12 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
                 throw new ArgumentException($"First parameter of delegate method must be of type {typeof(TItem).Name}");
             }
 
-            // The second parameter must implement IBatchBackgroundJobInfo and parameters[0] must
-            // hold that instance, since it is written to before every job is created. An empty
+            // The second parameter must be or implement IBatchBackgroundJobInfo and parameters[0]
+            // must hold that instance, since it is written to before every job is created. An empty
             // parameters array throws IndexOutOfRangeException here rather than ArgumentException.
             if (methodCall.Method.GetParameters().Length == 1
-                || methodCall.Method.GetParameters()[1].ParameterType
-                    .GetInterface(nameof(IBatchBackgroundJobInfo)) != typeof(IBatchBackgroundJobInfo)
+                || !methodCall.Method.GetParameters()[1].ParameterType
+                    .IsAssignableTo(typeof(IBatchBackgroundJobInfo))
                 || parameters[0] is not IBatchBackgroundJobInfo batchBackgroundJobInfo)
             {
                 throw new ArgumentException(
@@ -156,8 +156,8 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
             }
 
             if (methodCall.Method.GetParameters().Length == 1
-                || methodCall.Method.GetParameters()[1].ParameterType
-                    .GetInterface(nameof(IBatchBackgroundJobInfo)) != typeof(IBatchBackgroundJobInfo)
+                || !methodCall.Method.GetParameters()[1].ParameterType
+                    .IsAssignableTo(typeof(IBatchBackgroundJobInfo))
                 || parameters[0] is not IBatchBackgroundJobInfo batchBackgroundJobInfo)
             {
                 throw new ArgumentException(
@@ -240,7 +240,8 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
                 "Processing" => BackgroundWorkerStatus.InProgress,
                 "Succeeded" => BackgroundWorkerStatus.Successful,
                 "Failed" => BackgroundWorkerStatus.Error,
-                null => BackgroundWorkerStatus.Deleted,
+                "Enqueued" or "Scheduled" or "Awaiting" => BackgroundWorkerStatus.InProgress,
+                "Deleted" or null => BackgroundWorkerStatus.Deleted,
                 _ => throw new ArgumentOutOfRangeException(state)
             });
         }
@@ -248,11 +249,11 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
         public Task<T?> GetWorkerResult<T>(string workerId, CancellationToken cancellationToken)
         {
             var stateData = Storage.GetStateData(workerId);
-            if (stateData is not null)
+            if (stateData is not null && stateData.Data.TryGetValue("Result", out var result))
             {
-                // Reads the Result entry of the current state; the indexer throws if that state
-                // has no Result, such as a job that has not succeeded.
-                return Task.FromResult(JsonConvert.DeserializeObject<T>(stateData.Data["Result"],
+                // Reads the Result entry of the current state; a state without one, such as a job
+                // that has not succeeded, gives the default.
+                return Task.FromResult(JsonConvert.DeserializeObject<T>(result,
                     HangfireSettings.HangfireSerializerSettings));
             }
 
@@ -262,15 +263,14 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
         public Task<string?> GetWorkerResult(string workerId, CancellationToken cancellationToken)
         {
             var stateData = Storage.GetStateData(workerId);
-            return Task.FromResult(stateData?.Data["Result"]);
+            return Task.FromResult(stateData?.Data.TryGetValue("Result", out var result) == true ? result : null);
         }
 
         public Task<string?> GetErrorMessage(string workerId, CancellationToken cancellationToken)
         {
             var stateData = Storage.GetStateData(workerId);
-            // ExceptionMessage exists only on failed states; for other states the indexer throws
-            // instead of returning null.
-            return Task.FromResult(stateData?.Data["ExceptionMessage"]);
+            // ExceptionMessage exists only on failed states; other states give null.
+            return Task.FromResult(stateData?.Data.TryGetValue("ExceptionMessage", out var message) == true ? message : null);
         }
 
         public Task<long> DeleteFailedJobs(TimeSpan retentionPeriod, CancellationToken cancellationToken)
@@ -303,9 +303,10 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
         public Task<long> DeleteRemovedRecurringJobs(List<Guid> existingJobIds, CancellationToken cancellationToken)
         {
             var removedJobsCount = 0;
-            // Opens a fresh connection that is never disposed, separate from the cached Storage
-            // connection.
-            var recurringJobs = JobStorage.Current.GetConnection().GetRecurringJobs();
+            // Opens a fresh connection, separate from the cached Storage connection, and disposes it
+            // on return.
+            using var connection = JobStorage.Current.GetConnection();
+            var recurringJobs = connection.GetRecurringJobs();
             if (recurringJobs is null || recurringJobs.Count == 0)
             {
                 return Task.FromResult(0L);
@@ -335,7 +336,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
         {
             await Task.CompletedTask;
             var monitoringApi = JobStorage.Current.GetMonitoringApi();
-            var readOnlyConnection = JobStorage.Current.GetReadOnlyConnection();
+            using var readOnlyConnection = JobStorage.Current.GetReadOnlyConnection();
             // A zero count skips paging entirely.
             if (monitoringApi.ScheduledCount() == 0)
             {
@@ -428,7 +429,8 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
 
         private static bool RequeueScheduledJob(string jobId, TimeSpan? delay)
         {
-            var stateData = JobStorage.Current.GetReadOnlyConnection().GetStateData(jobId);
+            using var connection = JobStorage.Current.GetReadOnlyConnection();
+            var stateData = connection.GetStateData(jobId);
             if (stateData is null)
             {
                 return false;

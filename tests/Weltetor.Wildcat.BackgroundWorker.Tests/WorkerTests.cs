@@ -120,6 +120,14 @@ public class WorkerTests
         Assert.Equal("done", (await worker.GetWorkerResult<Reply>(succeeded, default))!.Message);
         Assert.Contains("done", await worker.GetWorkerResult(succeeded, default));
         Assert.Equal("broken", await worker.GetErrorMessage(failed, default));
+        // States not yet finished, and deleted jobs; no result or error where the state has none.
+        var scheduled = worker.Schedule(() => WorkerJobs.RecordAsync("later"), TimeSpan.FromHours(1));
+        Assert.Equal(BackgroundWorkerStatus.InProgress, await worker.GetWorkerStatus(scheduled, default));
+        await worker.DeleteJob(scheduled, default);
+        Assert.Equal(BackgroundWorkerStatus.Deleted, await worker.GetWorkerStatus(scheduled, default));
+        Assert.Null(await worker.GetWorkerResult<Reply>(failed, default));
+        Assert.Null(await worker.GetWorkerResult(failed, default));
+        Assert.Null(await worker.GetErrorMessage(succeeded, default));
     }
 
     [Fact]

@@ -198,7 +198,7 @@ public class HangfireApiBackgroundJobRunner<
             default:
                 // Reached for a CustomException type with no case here; it escapes the first
                 // catch, so the job fails with this exception instead.
-                throw new ArgumentOutOfRangeException(ex.GetType().FullName);
+                throw new ArgumentOutOfRangeException(ex.GetType().FullName, ex);
         }
     }
 

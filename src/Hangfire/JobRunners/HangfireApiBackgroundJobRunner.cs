@@ -195,7 +195,7 @@ public class HangfireApiBackgroundJobRunner<
 
         // A CustomException subtype that none of the checks handle ends up here. This exception is
         // thrown from inside the catch block, so Hangfire sees it as a job failure.
-        throw new ArgumentOutOfRangeException(ex.GetType().FullName);
+        throw new ArgumentOutOfRangeException(ex.GetType().FullName, ex);
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ public class BatchJobs
 }
 
 /// <summary>
-/// J8: batches through IBackgroundWorker on Redis with a running server.
+/// Batches through IBackgroundWorker on Redis with a running server.
 /// </summary>
 [Collection("Redis")]
 public class BatchTests

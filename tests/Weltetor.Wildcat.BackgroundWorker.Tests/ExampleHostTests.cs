@@ -34,7 +34,8 @@ public class ExampleJobs
 }
 
 /// <summary>
-/// J1, J3, J4, J5, J20 and J21 through the example host's registrations.
+/// The worker, its server, the container registrations, the recurring jobs at start, the dashboard
+/// and the metrics, through the example host's registrations.
 /// </summary>
 [Collection("Redis")]
 public class ExampleHostTests

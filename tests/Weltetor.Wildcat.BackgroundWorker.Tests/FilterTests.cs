@@ -58,7 +58,7 @@ public class FilterJobs
 }
 
 /// <summary>
-/// J14 and J15: the filters that set each job's queue, retries and parameters.
+/// The filters that set each job's queue, retries and parameters.
 /// </summary>
 [Collection("Redis")]
 public class FilterTests

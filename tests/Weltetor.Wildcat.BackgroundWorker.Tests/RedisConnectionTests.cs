@@ -11,7 +11,7 @@ using Xunit;
 namespace Weltetor.Wildcat.BackgroundWorker.Tests;
 
 /// <summary>
-/// J22: the Redis connection, its root key and the settings it is made from.
+/// The Redis connection, its root key and the settings it is made from.
 /// </summary>
 [Collection("Redis")]
 public class RedisConnectionTests
@@ -37,7 +37,7 @@ public class RedisConnectionTests
         var connection = factory.CreateConnection(new BackgroundWorkerRedisConnectionOptions { Address = _redis.Address });
         var storage = new RedisStorage(connection.ToString(), JobStorageService.JobStorageOptions(connection));
 
-        var jobId = new BackgroundJobClient(storage).Enqueue(() => Console.WriteLine("J22"));
+        var jobId = new BackgroundJobClient(storage).Enqueue(() => Console.WriteLine("root key"));
 
         Assert.Equal("Prod:Billing:", connection.RootKey);
         Assert.True(_redis.Multiplexer.GetDatabase().KeyExists($"Prod:Billing:hangfire:job:{jobId}"));

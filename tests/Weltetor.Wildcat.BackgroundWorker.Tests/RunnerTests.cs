@@ -104,7 +104,7 @@ public class IntegrationEventRunner(ILogger logger, BackgroundJobSettings settin
 }
 
 /// <summary>
-/// J16 to J19: the runners, the activator and the error log levels.
+/// The runners, the activator and the error log levels.
 /// </summary>
 [Collection("Redis")]
 public class RunnerTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace Weltetor.Wildcat.BackgroundWorker.Tests;
 
 /// <summary>
-/// J23: job arguments survive Hangfire's serialization with the library's settings.
+/// Job arguments survive Hangfire's serialization with the library's settings.
 /// </summary>
 [Collection("Redis")]
 public class SerializationTests

@@ -21,8 +21,7 @@ public class ThrottledJobs
 }
 
 /// <summary>
-/// J2 and J12: the background-only worker with throttling, on Redis with one server of several
-/// workers.
+/// The background-only worker with throttling, on Redis with one server of several workers.
 /// </summary>
 [Collection("Redis")]
 public class ThrottlingTests

@@ -42,8 +42,7 @@ public class WorkerJobs
 }
 
 /// <summary>
-/// J6, J7, J9, J10, J11 and J13: IBackgroundWorker and IBackgroundWorkerQueue on Redis with a
-/// server running.
+/// IBackgroundWorker and IBackgroundWorkerQueue on Redis with a server running.
 /// </summary>
 [Collection("Redis")]
 public class WorkerTests

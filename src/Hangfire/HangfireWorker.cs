@@ -289,7 +289,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
                 var failedJobDto = item.Value;
                 if (failedJobDto is { InFailedState: true }
                     && failedJobDto.FailedAt != null
-                    && item.Value.FailedAt < DateTime.UtcNow.Add(-retentionPeriod))
+                    && failedJobDto.FailedAt < DateTime.UtcNow.Add(-retentionPeriod))
                 {
                     backgroundJobClient.Delete(item.Key);
                     deletedJobsCount++;

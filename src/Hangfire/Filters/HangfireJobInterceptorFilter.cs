@@ -111,13 +111,8 @@ public class HangfireJobInterceptorFilter : IClientFilter, IServerFilter, IElect
 
     private void SetCommonJobParameters(CreatingContext creatingContext)
     {
-        IBackgroundJobInfo jobArg;
-        if (creatingContext.Job.Args.Count > 0 &&
-            creatingContext.Job.Args.FirstOrDefault(static a => a is IBackgroundJobInfo) is IBackgroundJobInfo backgroundJobInfo)
-        {
-            jobArg = backgroundJobInfo;
-        }
-        else
+        if (creatingContext.Job.Args.Count <= 0 ||
+            creatingContext.Job.Args.FirstOrDefault(static a => a is IBackgroundJobInfo) is not IBackgroundJobInfo jobArg)
         {
             return;
         }
@@ -161,13 +156,8 @@ public class HangfireJobInterceptorFilter : IClientFilter, IServerFilter, IElect
 
     private void SetBackgroundJobParameters(CreatingContext creatingContext)
     {
-        IBackgroundJobInfo jobArg;
-        if (creatingContext.Job.Args.Count > 0 &&
-            creatingContext.Job.Args.FirstOrDefault(static a => a is IBackgroundJobInfo) is IBackgroundJobInfo backgroundJobInfo)
-        {
-            jobArg = backgroundJobInfo;
-        }
-        else
+        if (creatingContext.Job.Args.Count <= 0 ||
+            creatingContext.Job.Args.FirstOrDefault(static a => a is IBackgroundJobInfo) is not IBackgroundJobInfo jobArg)
         {
             creatingContext.SetTypeName(creatingContext.Job.Type.Name);
             return;
@@ -307,7 +297,7 @@ public class HangfireJobInterceptorFilter : IClientFilter, IServerFilter, IElect
             return;
         }
 
-        var arg = context.BackgroundJob.Job.Args.FirstOrDefault(arg => arg is IBackgroundJobInfo) as IBackgroundJobInfo;
+        var arg = context.BackgroundJob.Job.Args.FirstOrDefault(a => a is IBackgroundJobInfo) as IBackgroundJobInfo;
         if (arg is null)
         {
             return;

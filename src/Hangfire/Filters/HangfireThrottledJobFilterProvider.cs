@@ -23,8 +23,7 @@ public class HangfireThrottledJobFilterProvider : IJobFilterProvider
             yield break;
         }
 
-        var throttledJob = job.Args.FirstOrDefault(a => a is IThrottledBackgroundJobInfo);
-        if (throttledJob is IThrottledBackgroundJobInfo backgroundJobInfo)
+        if (job.Args.FirstOrDefault(a => a is IThrottledBackgroundJobInfo) is IThrottledBackgroundJobInfo backgroundJobInfo)
         {
             // When neither a semaphore nor a mutex id is set, no throttling attribute is added
             // either.
@@ -36,14 +35,12 @@ public class HangfireThrottledJobFilterProvider : IJobFilterProvider
 
             if (!string.IsNullOrEmpty(backgroundJobInfo.GetSemaphoreId()))
             {
-                var semaphoreId = backgroundJobInfo.GetSemaphoreId();
-                yield return new JobFilter(new SemaphoreAttribute(semaphoreId), JobFilterScope.Method, null);
+                yield return new JobFilter(new SemaphoreAttribute(backgroundJobInfo.GetSemaphoreId()), JobFilterScope.Method, null);
             }
 
             if (!string.IsNullOrEmpty(backgroundJobInfo.GetMutexId()))
             {
-                var mutexId = backgroundJobInfo.GetMutexId();
-                yield return new JobFilter(new MutexAttribute(mutexId), JobFilterScope.Method, null);
+                yield return new JobFilter(new MutexAttribute(backgroundJobInfo.GetMutexId()), JobFilterScope.Method, null);
             }
 
             var throttlingLimitExceededAction = backgroundJobInfo.GetThrottlingLimitExceededAction().ToThrottlingAction();

@@ -150,47 +150,37 @@ public class HangfireApiBackgroundJobRunner<
             _logger.Warning(
                 ex, "{HangfireJob} got bad request exception: {@BadRequestException}", context.BackgroundJob.Job.Type.Name,
                 new { badRequestException.ErrorCode, badRequestException.AdditionalData });
-            var responseBadRequest = Newtonsoft.Json.JsonConvert.DeserializeObject<TBadRequestResponse>(result);
-
-            return responseBadRequest;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TBadRequestResponse>(result);
         }
         if (ex is RequestException requestException)
         {
             _logger.Warning(
                 ex, "{HangfireJob} got request ({ResponseCode}) exception: {@RequestException}",
                 context.BackgroundJob.Job.Type.Name, requestException.ResponseCode, requestException.Data);
-            var requestError = Newtonsoft.Json.JsonConvert.DeserializeObject<TRequestErrorResponse>(result);
-            return requestError;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TRequestErrorResponse>(result);
         }
         if (ex is LockedException lockedException)
         {
             _logger.Warning(
                 ex, "{HangfireJob} got locked exception: {@LockedException}", context.BackgroundJob.Job.Type.Name,
                 new { lockedException.ObjectId, lockedException.ObjectType, lockedException.Timeout });
-            var locked = Newtonsoft.Json.JsonConvert.DeserializeObject<TLockedResponse>(result);
-
-            return locked;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TLockedResponse>(result);
         }
         if (ex is NotFoundException notFoundException)
         {
             _logger.Warning(
                 ex, "{HangfireJob} got not found exception: {@NotFoundException}", context.BackgroundJob.Job.Type.Name,
                 new { notFoundException.ErrorCode, notFoundException.Message });
-            var notFound = Newtonsoft.Json.JsonConvert.DeserializeObject<TNotFoundResponse>(result);
-
-            return notFound;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TNotFoundResponse>(result);
         }
         // The generic NotFoundException<> is detected by its open generic definition, because an
         // "is" check cannot name an open generic type.
         if (ex.GetType().IsGenericType && ex.GetType().GetGenericTypeDefinition() == typeof(NotFoundException<>))
         {
-            var exception = ex as CustomException;
             _logger.Warning(
                 ex, "{HangfireJob} got not found exception: {@NotFoundException}", context.BackgroundJob.Job.Type.Name,
-                new { exception?.Message });
-            var notFound = Newtonsoft.Json.JsonConvert.DeserializeObject<TGenericNotFoundResponse>(result);
-
-            return notFound;
+                new { ex.Message });
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<TGenericNotFoundResponse>(result);
         }
 
         // A CustomException subtype that none of the checks handle ends up here. This exception is

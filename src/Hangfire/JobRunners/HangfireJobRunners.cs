@@ -59,7 +59,7 @@ public class HangfireJobRunners<
     {
         // A job counts as an API job when any of its arguments implements IApiBackgroundJobInfo.
         // All other jobs use the plain runner.
-        var hangfireRunner = IsApiJob(context) ? _apiBackgroundJobRunner as HangfireJobRunnerBase : _backgroundJobRunner as HangfireJobRunnerBase;
+        HangfireJobRunnerBase hangfireRunner = IsApiJob(context) ? _apiBackgroundJobRunner : _backgroundJobRunner;
         var gauge = hangfireRunner.GetJobGauge();
         var successCounter = hangfireRunner.GetJobSuccessCounter();
         var failureCounter = hangfireRunner.GetJobFailureCounter();

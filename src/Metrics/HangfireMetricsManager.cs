@@ -14,7 +14,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Metrics
     {
         private IGauge _workersGauge;
         private IGauge _recurringGauge;
-        private IGauge _enqueuedGague;
+        private IGauge _enqueuedGauge;
         private IGauge _scheduledGauge;
         private IGauge _processingGauge;
         private IGauge _succeededGauge;
@@ -29,7 +29,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Metrics
             // UpdateHangfireMetrics then throws.
             _workersGauge = metricsManager.GetMetric("hangfire_current_workers") as IGauge;
             _recurringGauge = metricsManager.GetMetric("hangfire_current_recurring") as IGauge;
-            _enqueuedGague = metricsManager.GetMetric("hangfire_current_enqueued") as IGauge;
+            _enqueuedGauge = metricsManager.GetMetric("hangfire_current_enqueued") as IGauge;
             _scheduledGauge = metricsManager.GetMetric("hangfire_current_scheduled") as IGauge;
             _processingGauge = metricsManager.GetMetric("hangfire_current_processing") as IGauge;
             _succeededGauge = metricsManager.GetMetric("hangfire_current_succeeded") as IGauge;
@@ -69,28 +69,28 @@ namespace Weltetor.Wildcat.BackgroundWorker.Metrics
                 // Labelled per queue; a queue that disappears keeps its last value.
                 var count = monitoringApi.EnqueuedCount(queueDto.Name);
 
-                _enqueuedGague.Set(count, queueDto.Name);
+                _enqueuedGauge.Set(count, queueDto.Name);
             }
 
             // Other stats
-            var statasDto = monitoringApi.GetStatistics();
+            var statistics = monitoringApi.GetStatistics();
 
-            _recurringGauge.Set(statasDto.Recurring);
-            _scheduledGauge.Set(statasDto.Scheduled);
-            _processingGauge.Set(statasDto.Processing);
-            _succeededGauge.Set(statasDto.Succeeded);
-            _failedGauge.Set(statasDto.Failed);
-            _deletedGauge.Set(statasDto.Deleted);
+            _recurringGauge.Set(statistics.Recurring);
+            _scheduledGauge.Set(statistics.Scheduled);
+            _processingGauge.Set(statistics.Processing);
+            _succeededGauge.Set(statistics.Succeeded);
+            _failedGauge.Set(statistics.Failed);
+            _deletedGauge.Set(statistics.Deleted);
 
             // Retries and Awaiting can be null; the gauge then keeps its previous value.
-            if (statasDto.Retries.HasValue)
+            if (statistics.Retries.HasValue)
             {
-                _retriesGauge.Set(statasDto.Retries.Value);
+                _retriesGauge.Set(statistics.Retries.Value);
             }
 
-            if (statasDto.Awaiting.HasValue)
+            if (statistics.Awaiting.HasValue)
             {
-                _awaitingGauge.Set(statasDto.Awaiting.Value);
+                _awaitingGauge.Set(statistics.Awaiting.Value);
             }
         }
     }

@@ -19,11 +19,11 @@ namespace Weltetor.Wildcat.BackgroundWorker.Services
         {
             // Attempts below 13 count as 13 and above 200 as 200, so the delay starts at 60
             // seconds.
-            long attempt2 = Math.Clamp(attempt, 13, 200);
+            long clampedAttempt = Math.Clamp(attempt, 13, 200);
 
             // For example, attempt 13 gives 13*14/3 = 60, and attempt 200 gives 13400, which is
             // capped to 3600.
-            return (int)Math.Clamp(attempt2 * (attempt2 + 1) / 3, 1, 3600);
+            return (int)Math.Clamp(clampedAttempt * (clampedAttempt + 1) / 3, 1, 3600);
         };
     }
 }

@@ -31,15 +31,15 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire.Resolvers
 
         protected override JsonConverter ResolveContractConverter(Type objectType)
         {
-            var t = base.ResolveContractConverter(objectType);
+            var converter = base.ResolveContractConverter(objectType);
             // Removing the OutputBaseConverter contract converter makes such types use default
             // contract serialisation in job payloads.
-            if (t is not null && t.GetType() == typeof(OutputBaseConverter))
+            if (converter is not null && converter.GetType() == typeof(OutputBaseConverter))
             {
-                t = null;
+                converter = null;
             }
 
-            return t;
+            return converter;
         }
     }
 }

@@ -3,7 +3,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Constants;
 public class Policies
 {
     /// <summary>
-    /// Must equal the policy name used in AddBackgroundWorkerDashboardAuthorization and
+    /// The dashboard's policy, added by AddBackgroundWorkerDashboardAuthorization and required by
     /// MapBackgroundWorkerDashboard.
     /// </summary>
     public const string BackgroundWorkerDashboardUser = "backgroundworkerdashboarduser";

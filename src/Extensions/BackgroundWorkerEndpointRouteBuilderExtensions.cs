@@ -1,4 +1,5 @@
 using Weltetor.Wildcat.BackgroundWorker.ConfigurationOptions;
+using Weltetor.Wildcat.BackgroundWorker.Constants;
 using Weltetor.Wildcat.BackgroundWorker.Services;
 using Weltetor.Wildcat.Domain.Abstractions.ConfigurationOptions;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
@@ -47,7 +48,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Extensions
                 },
             new RedisStorage(
                 connection.ToString(),
-                JobStorageService.JobStorageOptions(connection))).RequireAuthorization("backgroundworkerdashboarduser");
+                JobStorageService.JobStorageOptions(connection))).RequireAuthorization(Policies.BackgroundWorkerDashboardUser);
 
             return endpoints;
         }

@@ -1,5 +1,6 @@
 using Weltetor.Wildcat.BackgroundWorker;
 using Weltetor.Wildcat.BackgroundWorker.ConfigurationOptions;
+using Weltetor.Wildcat.BackgroundWorker.Constants;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire.Extensions;
 using Weltetor.Wildcat.BackgroundWorker.Hangfire.Filters;
@@ -259,7 +260,7 @@ public static class BackgroundWorkerServiceCollectionExtensions
     {
         services.AddAuthorization(options =>
         {
-            options.AddPolicy("backgroundworkerdashboarduser", policy =>
+            options.AddPolicy(Policies.BackgroundWorkerDashboardUser, policy =>
             {
                 policy.AddAuthenticationSchemes("Basic")
                 .RequireUserName("Dashboard-User")

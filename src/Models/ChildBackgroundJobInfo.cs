@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Models;
 
-public partial class ChildBackgroundJobInfo
+public class ChildBackgroundJobInfo
     : SimpleBackgroundJobInfo, IThrottledBackgroundJobInfo
 {
     public ChildBackgroundJobInfo(

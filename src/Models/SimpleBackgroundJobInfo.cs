@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 
 namespace Weltetor.Wildcat.BackgroundWorker.Models;
 
-public partial class SimpleBackgroundJobInfo : IBackgroundJobInfo
+public class SimpleBackgroundJobInfo : IBackgroundJobInfo
 {
     [JsonConstructor]
     public SimpleBackgroundJobInfo(

@@ -275,12 +275,12 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
 
         public Task<long> DeleteFailedJobs(TimeSpan retentionPeriod, CancellationToken cancellationToken)
         {
-            var deletedJobsCount = 0;
+            var deletedJobsCount = 0L;
             // Loads every failed job in one page, so memory use grows with the failed set.
             var failedJobs = JobStorage.Current.GetMonitoringApi()?.FailedJobs(0, int.MaxValue);
             if (failedJobs is null || failedJobs.Count == 0)
             {
-                return Task.FromResult((long)deletedJobsCount);
+                return Task.FromResult(deletedJobsCount);
             }
 
             var backgroundJobClient = new BackgroundJobClient(JobStorage.Current);
@@ -297,12 +297,12 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
             }
 
             _logger.Debug("Deleted {Count} failed jobs", deletedJobsCount);
-            return Task.FromResult((long)deletedJobsCount);
+            return Task.FromResult(deletedJobsCount);
         }
 
         public Task<long> DeleteRemovedRecurringJobs(List<Guid> existingJobIds, CancellationToken cancellationToken)
         {
-            var removedJobsCount = 0;
+            var removedJobsCount = 0L;
             // Opens a fresh connection, separate from the cached Storage connection, and disposes it
             // on return.
             using var connection = JobStorage.Current.GetConnection();
@@ -324,7 +324,7 @@ namespace Weltetor.Wildcat.BackgroundWorker.Hangfire
                 }
             }
 
-            return Task.FromResult((long)removedJobsCount);
+            return Task.FromResult(removedJobsCount);
         }
 
         public async Task<string?> GetScheduledJobIdFromCustomJobId(string customJobId, CancellationToken cancellationToken)

@@ -87,8 +87,8 @@ namespace Weltetor.Wildcat.BackgroundWorker
                 return;
             }
 
-            // Unwraps a JobPerformanceException so type checks and override lookups use the inner
-            // exception.
+            // ex was unwrapped at the top; unwrapping again changes it only when the job's own
+            // exception is itself a JobPerformanceException.
             var relevantException = GetRelevantException(ex);
             var exceptionType = GetExceptionType(ex);
             var logLevel = LogEventLevel.Error;
